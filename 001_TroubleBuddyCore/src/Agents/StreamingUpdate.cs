@@ -6,6 +6,18 @@ namespace TroubleBuddy.Core.Agents;
 /// </summary>
 public sealed record StreamingUpdate(
     StreamingUpdateType Type,
-    string Content,
+    string? Content = null,
     FunctionApprovalRequest? ApprovalRequest = null
 );
+
+/// <summary>
+/// The kind of a streaming update.
+/// </summary>
+public enum StreamingUpdateType
+{
+    TextDelta,
+    ToolCall,
+    ToolResult,
+    ApprovalRequired,
+    Completed
+}

@@ -481,7 +481,7 @@ public sealed class TroubleshootingAgent
                 // System tools
                 "GetSystemInformation" => await TroubleshootingFunctions.GetSystemInformation(
                     GetArgOrDefault(args, "detailed", true)),
-                "ListPrinters" => await TroubleshootingFunctions.ListPrinters(GetArg<string>(args, "printerName")),
+                "ListPrinters" => await TroubleshootingFunctions.ListPrinters(GetArgOrDefault<string?>(args, "printerName", null)),
                 "CheckElevation" => await TroubleshootingFunctions.CheckElevation(),
 
                 // Performance tools
@@ -552,7 +552,7 @@ public sealed class TroubleshootingAgent
 
             // Track workflow outcome for diagnostics
             var isFix = IsFixOperation(toolCall.Name);
-            SentryMonitoringService.TrackWorkflowOutcome(toolCall.Name, success: isFix, category);
+            SentryMonitoringService.TrackWorkflowOutcome(toolCall.Name, appliedFix: isFix, category);
 
             return result;
         }

@@ -448,6 +448,12 @@ public static partial class TroubleshootingFunctions
         }
     }
 
+    private sealed record BrowserCacheTarget(
+        string Name,
+        string BasePath,
+        string[] CacheRelativePaths,
+        string[] CookieRelativePaths);
+
     private static string BuildCleanupPath(string basePath, string relative)
     {
         if (string.IsNullOrWhiteSpace(relative))
@@ -602,6 +608,40 @@ public static partial class TroubleshootingFunctions
             throw;
         }
     }
+
+    private sealed record StartupEntry(
+        RegistryHive Hive,
+        RegistryView View,
+        string RegistryPath,
+        string Name,
+        string Command,
+        string Location,
+        bool IsSystem);
+
+    private static readonly RegistryView[] StartupViews = { RegistryView.Registry64, RegistryView.Registry32 };
+
+    private static readonly (RegistryHive Hive, string Path, string Label)[] StartupSources =
+    {
+        (RegistryHive.LocalMachine, "Software\\Microsoft\\Windows\\CurrentVersion\\Run", "HKLM Run"),
+        (RegistryHive.LocalMachine, "Software\\Microsoft\\Windows\\CurrentVersion\\RunOnce", "HKLM RunOnce"),
+        (RegistryHive.CurrentUser, "Software\\Microsoft\\Windows\\CurrentVersion\\Run", "HKCU Run"),
+        (RegistryHive.CurrentUser, "Software\\Microsoft\\Windows\\CurrentVersion\\RunOnce", "HKCU RunOnce")
+    };
+
+    /// <summary>
+    /// Lower-case fragments of startup commands that belong to Windows or its drivers.
+    /// </summary>
+    private static readonly string[] SystemStartupIndicators =
+    {
+        "\\windows\\",
+        "%windir%",
+        "%systemroot%",
+        "securityhealth",
+        "windows defender",
+        "realtek",
+        "igfx",
+        "nvidia"
+    };
 
     private static IReadOnlyList<StartupEntry> GetStartupEntries()
     {

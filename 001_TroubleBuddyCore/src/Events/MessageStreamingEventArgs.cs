@@ -1,4 +1,4 @@
-using TroubleBuddy.Models.Chat;
+using Microsoft.Extensions.AI;
 
 namespace TroubleBuddy.Core.Events;
 
