@@ -482,6 +482,7 @@ public sealed class TroubleshootingAgent
                 "GetSystemInformation" => await TroubleshootingFunctions.GetSystemInformation(
                     GetArgOrDefault(args, "detailed", true)),
                 "ListPrinters" => await TroubleshootingFunctions.ListPrinters(GetArgOrDefault<string?>(args, "printerName", null)),
+                "ListConnectedDevices" => await TroubleshootingFunctions.ListConnectedDevices(GetArgOrDefault(args, "deviceType", "all"), GetArgOrDefault(args, "filterByStatus", "all")),
                 "CheckElevation" => await TroubleshootingFunctions.CheckElevation(),
 
                 // Performance tools
@@ -579,8 +580,6 @@ public sealed class TroubleshootingAgent
     {
         // This grouping is used for monitoring tags only and does not match the comment groups in
         // ExecuteToolAsync: network tools and CheckElevation report as Performance.
-        // "ListConnectedDevices" is mapped here but has no branch in ExecuteToolAsync or
-        // BuildTools.
         return toolName switch
         {
             "ListMonitors" or "GetAvailableDisplayModes" or "ChangeResolution"
@@ -695,6 +694,7 @@ public sealed class TroubleshootingAgent
             // System Information
             AIFunctionFactory.Create(TroubleshootingFunctions.GetSystemInformation),
             AIFunctionFactory.Create(TroubleshootingFunctions.ListPrinters),
+            AIFunctionFactory.Create(TroubleshootingFunctions.ListConnectedDevices),
             AIFunctionFactory.Create(TroubleshootingFunctions.ListMonitors),
             AIFunctionFactory.Create(TroubleshootingFunctions.GetAvailableDisplayModes),
 

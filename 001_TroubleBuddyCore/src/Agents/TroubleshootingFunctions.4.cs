@@ -224,10 +224,11 @@ public static partial class TroubleshootingFunctions
                 });
             }
 
-            // The script's ""*$appName*"" becomes "*$appName*" in C#, so the outer command-line
-            // quoting ends and restarts around it; the -like pattern therefore also depends on how
-            // powershell.exe rejoins those pieces. A name holding * or ? is read as a wildcard,
-            // and only the first 64-bit HKLM uninstall entry that matches is checked.
+            // The script reaches PowerShell whole through ArgumentList, so "*$appName*" stays
+            // quoted. A name holding * or ? is read as a wildcard, and only the first 64-bit HKLM
+            // uninstall entry that matches is checked. ModifyPath is a command line (the program,
+            // quoted when its path holds spaces, then its arguments), split for Start-Process;
+            // 'Stop' makes a start that fails end the script with a nonzero exit code.
             var script = $@"
                 $appName = $env:TB_SOFTWARE_NAME
                 
@@ -237,6 +238,11 @@ public static partial class TroubleshootingFunctions
                        Select-Object -First 1
                 
                 if ($app -and $app.ModifyPath) {{
+                    $ErrorActionPreference = 'Stop'
+                    $null = $app.ModifyPath -match '^\s*""([^""]+)""\s*(.*)$' -or $app.ModifyPath -match '^\s*(\S+)\s*(.*)$'
+                    $startArgs = @{{ FilePath = $Matches[1] }}
+                    if ($Matches[2]) {{ $startArgs.ArgumentList = $Matches[2] }}
+                    Start-Process @startArgs
                     @{{
                         Found = $true
                         HasRepair = $true
@@ -253,7 +259,7 @@ public static partial class TroubleshootingFunctions
             var startInfo = new System.Diagnostics.ProcessStartInfo
             {
                 FileName = "powershell.exe",
-                Arguments = $"-NoProfile -NonInteractive -Command \"{script}\"",
+                ArgumentList = { "-NoProfile", "-NonInteractive", "-Command", script },
                 CreateNoWindow = true,
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
@@ -261,39 +267,41 @@ public static partial class TroubleshootingFunctions
             };
             startInfo.Environment["TB_SOFTWARE_NAME"] = softwareName;
 
-            using var process = System.Diagnostics.Process.Start(startInfo);
-            // A failed start, a nonzero exit code or empty output skips the repair check entirely
-            // and still reports success below.
-            if (process is not null)
-            {
-                var output = await process.StandardOutput.ReadToEndAsync().ConfigureAwait(false);
-                await process.WaitForExitAsync().ConfigureAwait(false);
+            using var process = System.Diagnostics.Process.Start(startInfo)
+                ?? throw new InvalidOperationException("Failed to start PowerShell process");
+            var output = await process.StandardOutput.ReadToEndAsync().ConfigureAwait(false);
+            var error = await process.StandardError.ReadToEndAsync().ConfigureAwait(false);
+            await process.WaitForExitAsync().ConfigureAwait(false);
 
-                if (process.ExitCode == 0 && !string.IsNullOrWhiteSpace(output))
+            // A failed script (nonzero exit code, as when the repair program did not start, or no
+            // output) is reported as a failure by the catch.
+            if (process.ExitCode != 0 || string.IsNullOrWhiteSpace(output))
+            {
+                throw new InvalidOperationException($"PowerShell error: {error}");
+            }
+
+            var appInfo = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(output);
+
+            // Reports "no repair" when HasRepair is false; a missing key throws and is reported as
+            // a failure by the catch.
+            if (appInfo?["HasRepair"].GetBoolean() != true)
+            {
+                stopwatch.Stop();
+                return JsonSerializer.Serialize(new
                 {
-                    var appInfo = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(output);
-                    
-                    // Reports "no repair" when HasRepair is false; a missing key throws and is
-                    // reported as a failure by the catch.
-                    if (appInfo?["HasRepair"].GetBoolean() != true)
-                    {
-                        stopwatch.Stop();
-                        return JsonSerializer.Serialize(new
-                        {
-                            success = false,
-                            message = $"'{softwareName}' does not support repair functionality.",
-                            suggestion = "Try uninstalling and reinstalling the application instead.",
-                            executionId = stopwatch.ElapsedMilliseconds
-                        });
-                    }
-                }
+                    success = false,
+                    message = $"'{softwareName}' does not support repair functionality.",
+                    suggestion = "Try uninstalling and reinstalling the application instead.",
+                    executionId = stopwatch.ElapsedMilliseconds
+                });
             }
 
             stopwatch.Stop();
             SentryMonitoringService.TrackPerformance("RepairSoftware", stopwatch.Elapsed, "Software");
 
-            // The result names the entry from GetInstalledProgramByNameAsync, which may differ
-            // from the registry entry the script matched. Nothing here runs ModifyPath.
+            // The repair program has started. The result names the entry from
+            // GetInstalledProgramByNameAsync, which may differ from the registry entry the script
+            // matched.
             return JsonSerializer.Serialize(new
             {
                 success = true,

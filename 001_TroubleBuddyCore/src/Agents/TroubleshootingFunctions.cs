@@ -47,7 +47,7 @@ public static partial class TroubleshootingFunctions
             var processInfo = new ProcessStartInfo
             {
                 FileName = "powershell.exe",
-                Arguments = $"-NoProfile -NonInteractive -Command \"{psCommand}\"",
+                ArgumentList = { "-NoProfile", "-NonInteractive", "-Command", psCommand },
                 CreateNoWindow = true,
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
@@ -108,23 +108,22 @@ public static partial class TroubleshootingFunctions
         }
     }
 
-    [Description("Gets available display modes/resolutions for a specific monitor.")]
-    public static async Task<string> GetAvailableDisplayModes(string monitorId)
-    {
-        var stopwatch = Stopwatch.StartNew();
-        try
-        {
-            // The script passes null as the device name, so it enumerates modes of the current
-            // display device, not the monitorId argument; monitorId is only echoed back in the
-            // result.
-            var psCommand = @"
+    /// <summary>
+    /// Add-Type block of the display mode tools: user32's EnumDisplaySettings and
+    /// ChangeDisplaySettingsEx with the DEVMODE they read and write. Its double quotes reach
+    /// PowerShell because those scripts go through ArgumentList.
+    /// </summary>
+    private const string DisplaySettingsTypeScript = @"
                 Add-Type @'
                 using System;
                 using System.Runtime.InteropServices;
                 public class DisplaySettings {
                     [DllImport(""user32.dll"")]
                     public static extern bool EnumDisplaySettings(string deviceName, int modeNum, ref DEVMODE devMode);
-                    
+
+                    [DllImport(""user32.dll"")]
+                    public static extern int ChangeDisplaySettingsEx(string deviceName, ref DEVMODE devMode, IntPtr hwnd, int flags, IntPtr lParam);
+
                     [StructLayout(LayoutKind.Sequential)]
                     public struct DEVMODE {
                         [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)]
@@ -154,6 +153,18 @@ public static partial class TroubleshootingFunctions
                     }
                 }
 '@
+";
+
+    [Description("Gets available display modes/resolutions for a specific monitor.")]
+    public static async Task<string> GetAvailableDisplayModes(string monitorId)
+    {
+        var stopwatch = Stopwatch.StartNew();
+        try
+        {
+            // The script passes null as the device name, so it enumerates modes of the current
+            // display device, not the monitorId argument; monitorId is only echoed back in the
+            // result.
+            var psCommand = DisplaySettingsTypeScript + @"
                 
                 $modes = @()
                 $modeNum = 0
@@ -180,7 +191,7 @@ public static partial class TroubleshootingFunctions
             var processInfo = new ProcessStartInfo
             {
                 FileName = "powershell.exe",
-                Arguments = $"-NoProfile -NonInteractive -Command \"{psCommand}\"",
+                ArgumentList = { "-NoProfile", "-NonInteractive", "-Command", psCommand },
                 CreateNoWindow = true,
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
@@ -269,6 +280,60 @@ public static partial class TroubleshootingFunctions
                 });
             }
 
+            // ListMonitors names each monitor DISPLAY<index>, its index in Screen.AllScreens.
+            if (!monitorId.StartsWith("DISPLAY", StringComparison.OrdinalIgnoreCase)
+                || !uint.TryParse(monitorId.AsSpan("DISPLAY".Length), out var monitorIndex))
+                throw new ArgumentException($"Unknown monitorId '{monitorId}'. Use an Id from ListMonitors, such as DISPLAY0.");
+
+            // The current mode is read first (ENUM_CURRENT_SETTINGS, -1) so that only width, height
+            // and frequency change (dmFields); CDS_UPDATEREGISTRY (1) keeps the mode after sign-out.
+            // The C# block comes before System.Windows.Forms so that even a machine without it
+            // compiles the block. An index past the last screen is refused: a null device name
+            // would change the primary display.
+            var psCommand = "$ErrorActionPreference = 'Stop'" + DisplaySettingsTypeScript + @"
+                Add-Type -AssemblyName System.Windows.Forms
+
+                $screen = [System.Windows.Forms.Screen]::AllScreens[[int]$env:TB_MONITOR_INDEX]
+                if (-not $screen) { throw ""No monitor DISPLAY$env:TB_MONITOR_INDEX is connected."" }
+
+                $devMode = New-Object DisplaySettings+DEVMODE
+                $devMode.dmSize = [Runtime.InteropServices.Marshal]::SizeOf($devMode)
+                if (-not [DisplaySettings]::EnumDisplaySettings($screen.DeviceName, -1, [ref]$devMode)) {
+                    throw ""Could not read the current mode of $($screen.DeviceName).""
+                }
+                $previous = ""$($devMode.dmPelsWidth)x$($devMode.dmPelsHeight) @ $($devMode.dmDisplayFrequency)Hz""
+
+                $devMode.dmPelsWidth = [int]$env:TB_WIDTH
+                $devMode.dmPelsHeight = [int]$env:TB_HEIGHT
+                $devMode.dmDisplayFrequency = [int]$env:TB_REFRESH
+                $devMode.dmFields = 0x80000 -bor 0x100000 -bor 0x400000
+
+                $code = [DisplaySettings]::ChangeDisplaySettingsEx($screen.DeviceName, [ref]$devMode, [IntPtr]::Zero, 1, [IntPtr]::Zero)
+                @{ DeviceName = $screen.DeviceName; PreviousResolution = $previous; Code = $code } | ConvertTo-Json -Compress
+            ";
+
+            var processInfo = new ProcessStartInfo
+            {
+                FileName = "powershell.exe",
+                ArgumentList = { "-NoProfile", "-NonInteractive", "-Command", psCommand },
+                CreateNoWindow = true,
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true
+            };
+            processInfo.Environment["TB_MONITOR_INDEX"] = monitorIndex.ToString();
+            processInfo.Environment["TB_WIDTH"] = width.ToString();
+            processInfo.Environment["TB_HEIGHT"] = height.ToString();
+            processInfo.Environment["TB_REFRESH"] = refreshRate.ToString();
+
+            using var process = Process.Start(processInfo);
+            if (process == null)
+                throw new InvalidOperationException("Failed to start PowerShell process");
+
+            var output = await process.StandardOutput.ReadToEndAsync().ConfigureAwait(false);
+            var error = await process.StandardError.ReadToEndAsync().ConfigureAwait(false);
+            await process.WaitForExitAsync().ConfigureAwait(false);
+
             // The stopwatch is stopped only on this path; the early test/Docker/WSL return above
             // reads it while it is still running.
             stopwatch.Stop();
@@ -276,16 +341,49 @@ public static partial class TroubleshootingFunctions
             // Track performance for this critical fix implementation
             SentryMonitoringService.TrackPerformance("ChangeResolution", stopwatch.Elapsed, "Display");
 
-            // This path always returns success=false; it only reports the requested mode and gives
-            // manual steps.
+            if (process.ExitCode != 0 || string.IsNullOrWhiteSpace(output))
+            {
+                return System.Text.Json.JsonSerializer.Serialize(new
+                {
+                    success = false,
+                    error = $"Failed to change resolution: {error}",
+                    monitorId,
+                    requestedResolution = $"{width}x{height} @ {refreshRate}Hz",
+                    executionTimeMs = stopwatch.ElapsedMilliseconds
+                });
+            }
+
+            using var doc = JsonDocument.Parse(output);
+            var code = doc.RootElement.GetProperty("Code").GetInt32();
+            // DISP_CHANGE_RESTART (1) means the mode is stored but takes effect after a restart.
+            var codeName = code switch
+            {
+                0 => "DISP_CHANGE_SUCCESSFUL",
+                1 => "DISP_CHANGE_RESTART",
+                -1 => "DISP_CHANGE_FAILED",
+                -2 => "DISP_CHANGE_BADMODE",
+                -3 => "DISP_CHANGE_NOTUPDATED",
+                -4 => "DISP_CHANGE_BADFLAGS",
+                -5 => "DISP_CHANGE_BADPARAM",
+                -6 => "DISP_CHANGE_BADDUALVIEW",
+                _ => $"DISP_CHANGE code {code}"
+            };
+
             return System.Text.Json.JsonSerializer.Serialize(new
             {
-                success = false,
-                error = "Display resolution changing requires Windows Display Settings API implementation. This function is currently simulated.",
+                success = code is 0 or 1,
+                message = code switch
+                {
+                    0 => $"Resolution of {monitorId} changed to {width}x{height} @ {refreshRate}Hz.",
+                    1 => $"Resolution of {monitorId} set to {width}x{height} @ {refreshRate}Hz; restart the computer for it to take effect.",
+                    _ => $"Windows did not change the resolution of {monitorId} to {width}x{height} @ {refreshRate}Hz: {codeName}."
+                },
+                restartRequired = code == 1,
+                result = codeName,
                 monitorId,
+                deviceName = doc.RootElement.GetProperty("DeviceName").GetString(),
+                previousResolution = doc.RootElement.GetProperty("PreviousResolution").GetString(),
                 requestedResolution = $"{width}x{height} @ {refreshRate}Hz",
-                note = "Use Windows Settings App > Display Settings > Advanced Display Settings to change resolution manually, or implement Windows Display API interop",
-                suggestion = $"Please use Windows Display Settings to set resolution to {width}x{height} @ {refreshRate}Hz for {monitorId}",
                 executionTimeMs = stopwatch.ElapsedMilliseconds
             });
         },
@@ -692,8 +790,14 @@ public static partial class TroubleshootingFunctions
         {
             var diagnostics = new System.Collections.Generic.Dictionary<string, string>();
 
-            // Test internet connectivity by pinging well-known DNS servers
-            var hosts = new[] { "8.8.8.8", "1.1.1.1" };
+            // Test internet connectivity by pinging well-known DNS servers. TROUBLEBUDDY_PING_HOSTS
+            // (comma-separated) and TROUBLEBUDDY_DNS_TEST_HOST replace the hosts, e.g. with
+            // 127.0.0.1 and localhost so a run need not leave the machine.
+            var pingHosts = Environment.GetEnvironmentVariable("TROUBLEBUDDY_PING_HOSTS");
+            var dnsTestHost = Environment.GetEnvironmentVariable("TROUBLEBUDDY_DNS_TEST_HOST");
+            string[] hosts = string.IsNullOrWhiteSpace(pingHosts)
+                ? ["8.8.8.8", "1.1.1.1"]
+                : pingHosts.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
             // Each host gets its own try block, so one failed ping does not stop the others or the
             // DNS test.
             foreach (var host in hosts)
@@ -702,7 +806,7 @@ public static partial class TroubleshootingFunctions
                 {
                     using var ping = new System.Net.NetworkInformation.Ping();
                     // The timeout is 3000 ms per host, and hosts run one after another, so the
-                    // pings can take about 6 s at worst.
+                    // pings can take about 6 s at worst with the two default hosts.
                     var reply = await ping.SendPingAsync(host, 3000);
                     if (reply.Status == System.Net.NetworkInformation.IPStatus.Success)
                     {
@@ -722,7 +826,8 @@ public static partial class TroubleshootingFunctions
             // Test DNS resolution
             try
             {
-                var dnsResult = await System.Net.Dns.GetHostAddressesAsync("google.com");
+                var dnsResult = await System.Net.Dns.GetHostAddressesAsync(
+                    string.IsNullOrWhiteSpace(dnsTestHost) ? "google.com" : dnsTestHost);
                 diagnostics["dns_resolution"] = $"SUCCESS - Resolved to {dnsResult.Length} addresses";
             }
             catch
