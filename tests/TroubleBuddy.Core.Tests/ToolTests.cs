@@ -78,10 +78,16 @@ public class ToolTests
         var noNames = Json(await TroubleshootingFunctions.DisableStartupPrograms(Array.Empty<string>()));
         var blankSearch = Json(await TroubleshootingFunctions.SearchInstallableSoftware("  "));
         var unknownApp = Json(await TroubleshootingFunctions.InstallSoftware("NoSuchApp"));
+        // stubs/bin/shutdown answers as Windows does when no restart is pending.
+        var stubs = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..", "stubs", "bin"));
+        JsonElement noRestart;
+        using (GlobalStateCollection.Environment(("PATH", stubs + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"))))
+            noRestart = Json(await TroubleshootingFunctions.AbortRestart());
 
-        Assert.All(new[] { noProcess, noNames, blankSearch, unknownApp }, r => Assert.False(r.GetProperty("success").GetBoolean()));
+        Assert.All(new[] { noProcess, noNames, blankSearch, unknownApp, noRestart }, r => Assert.False(r.GetProperty("success").GetBoolean()));
         Assert.Equal("No startup program names provided.", noNames.GetProperty("message").GetString());
         Assert.Contains("SearchInstallableSoftware", unknownApp.GetProperty("message").GetString());
+        Assert.Contains("no shutdown was in progress", noRestart.GetProperty("message").GetString());
     }
 
     [Fact]

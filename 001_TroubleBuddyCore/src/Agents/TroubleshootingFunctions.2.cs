@@ -830,11 +830,17 @@ public static partial class TroubleshootingFunctions
             };
 
             using var process = Process.Start(psi);
-            // The shutdown exit code is not examined. Success is reported once the command has
-            // run.
             if (process != null)
             {
+                // A non-zero exit code (1116: no restart was pending) means nothing was aborted;
+                // shutdown's own text, on standard error or else standard output, says why.
+                string output = await process.StandardOutput.ReadToEndAsync().ConfigureAwait(false);
+                string error = await process.StandardError.ReadToEndAsync().ConfigureAwait(false);
                 await process.WaitForExitAsync().ConfigureAwait(false);
+                if (process.ExitCode != 0)
+                {
+                    throw new InvalidOperationException((string.IsNullOrWhiteSpace(error) ? output : error).Trim());
+                }
             }
 
             return JsonSerializer.Serialize(new { success = true, message = "Scheduled restart aborted." });
