@@ -89,7 +89,10 @@ public class AgentTests
     public async Task Approval_Rejected_GivesTheModelTheRejectionUnderTheCallId()
     {
         using var sleeper = StartSleep();
-        var client = new ScriptedChatClient(Call("c1", "EndProcess", $"{{\"processId\": {sleeper.Id}}}"), Text("Left it running."));
+        // Two calls in one reply; the user decides only the first.
+        var client = new ScriptedChatClient(
+            new ChatMessage(ChatRole.Assistant, [.. Call("c1", "EndProcess", $"{{\"processId\": {sleeper.Id}}}").Contents, .. Call("c2", "EndProcess", $"{{\"processId\": {sleeper.Id}}}").Contents]),
+            Text("Left it running."));
         var agent = new TroubleshootingAgent(client);
         var history = new List<ChatMessage>();
         await Collect(agent.ChatStreamAsync(history, "End the sleeper"));
@@ -101,6 +104,9 @@ public class AgentTests
         var rejection = JsonDocument.Parse(ResultFor(client.Requests[1], "c1").Result!.ToString()!).RootElement;
         Assert.True(rejection.GetProperty("rejected").GetBoolean());
         Assert.Contains("still need it", rejection.GetProperty("message").GetString());
+        // The undecided call is answered as rejected, so the request pairs every call with a result.
+        Assert.Equal("Rejected: EndProcess", continued[1].Content);
+        Assert.Contains("rejected", ResultFor(client.Requests[1], "c2").Result!.ToString());
         Assert.False(sleeper.HasExited);
         sleeper.Kill();
     }

@@ -31,7 +31,7 @@ public class LoggingAndMonitoringTests
     }
 
     [Fact]
-    public void CaptureExecutorError_TagsTheEventWithExecutorErrorTypeAndCategory()
+    public void ErrorEvents_CarryTheirTags_AndLeaveLaterEventsUntagged()
     {
         var events = new List<SentryEvent>();
         using (SentrySdk.Init(options =>
@@ -44,12 +44,22 @@ public class LoggingAndMonitoringTests
             });
         }))
         {
-            SentryMonitoringService.CaptureExecutorError("DefragmentDisk", new InvalidOperationException("boom"), "Storage");
+            SentryMonitoringService.CaptureExecutorError("DefragmentDisk", new InvalidOperationException("boom"), "Storage",
+                new() { ["tool_call_id"] = "c1" });
+            SentryMonitoringService.CaptureWorkflowError("Repair", "no adapter");
+            SentryMonitoringService.TrackElevationStatus(false, "ResetNetwork", true);
+            SentryMonitoringService.TrackTimeout("CheckDisk", TimeSpan.FromSeconds(30));
+            SentrySdk.CaptureMessage("later");
         }
 
-        var captured = Assert.Single(events);
+        var captured = events[0];
         Assert.Equal("DefragmentDisk", captured.Tags["executor"]);
         Assert.Equal("executor_failure", captured.Tags["error_type"]);
         Assert.Equal("Storage", captured.Tags["category"]);
+        Assert.Equal("timeout", events[3].Tags["error_type"]);
+        // Each of those events' tags, extras and level stay on that event alone.
+        Assert.Empty(events[4].Tags);
+        Assert.Empty(events[4].Extra);
+        Assert.Equal(SentryLevel.Info, events[4].Level);
     }
 }

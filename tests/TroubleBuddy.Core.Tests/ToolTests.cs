@@ -91,6 +91,37 @@ public class ToolTests
     }
 
     [Fact]
+    public async Task ResetNetwork_ReportsSuccessOnlyForTheStepsThatRan()
+    {
+        // ipconfig writes a long report, as on a machine with many adapters; netsh is refused, as
+        // it is without elevation.
+        var bin = Directory.CreateTempSubdirectory().FullName;
+        foreach (var (name, body) in new[]
+        {
+            ("ipconfig", "for i in $(seq 3000); do echo \"Ethernet adapter Ethernet $i: Media State . . . : Media disconnected\"; done"),
+            ("netsh", "echo 'The requested operation requires elevation.' >&2; exit 1")
+        })
+        {
+            File.WriteAllText(Path.Combine(bin, name), $"#!/usr/bin/env bash\n{body}\n");
+            File.SetUnixFileMode(Path.Combine(bin, name), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        }
+
+        JsonElement full, unknown;
+        using (GlobalStateCollection.Environment(("PATH", bin + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"))))
+        {
+            full = Json(await TroubleshootingFunctions.ResetNetwork("full").WaitAsync(TimeSpan.FromSeconds(30)));
+            unknown = Json(await TroubleshootingFunctions.ResetNetwork("sideways"));
+        }
+
+        Assert.False(full.GetProperty("success").GetBoolean());
+        Assert.Equal(["IP address renewed"], full.GetProperty("actions").EnumerateArray().Select(a => a.GetString()));
+        Assert.Contains("requires elevation", full.GetProperty("errors")[0].GetString());
+        Assert.False(unknown.GetProperty("success").GetBoolean());
+        Assert.Empty(unknown.GetProperty("actions").EnumerateArray());
+        Assert.StartsWith("Invalid mode", unknown.GetProperty("message").GetString());
+    }
+
+    [Fact]
     public async Task ListAvailableSoftware_AnswersFromTheCatalog()
     {
         var browsers = Json(await TroubleshootingFunctions.ListAvailableSoftware("Browsers"));

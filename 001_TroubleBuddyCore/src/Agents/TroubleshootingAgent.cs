@@ -167,8 +167,8 @@ public sealed class TroubleshootingAgent
         foreach (var response in approvalResponses)
         {
             // Responses whose CallId is not pending are skipped silently, so duplicate or stale
-            // decisions have no effect. A pending call that gets no response at all is dropped
-            // when the state is cleared below, and the model never sees a result for it.
+            // decisions have no effect. A pending call that gets no response at all is answered
+            // as rejected after this loop.
             if (!state.PendingToolCalls.TryGetValue(response.CallId, out var pendingCall))
                 continue;
 
@@ -201,6 +201,16 @@ public sealed class TroubleshootingAgent
 
             // Remove from pending calls
             state.PendingToolCalls.Remove(response.CallId);
+        }
+
+        // A call left without a decision was not approved: it gets a rejection result too, since
+        // the model's next request must pair every call with a result.
+        foreach (var unanswered in state.PendingToolCalls.Values)
+        {
+            conversationHistory.Add(new ChatMessage(ChatRole.Tool,
+                new[] { new FunctionResultContent(unanswered.CallId, JsonSerializer.Serialize(new { rejected = true, message = "Function call was rejected by user. Reason: No approval decision was given." })) }));
+
+            yield return new StreamingUpdate(StreamingUpdateType.ToolResult, $"Rejected: {unanswered.Name}");
         }
 
         // Clear pending approvals state

@@ -77,8 +77,9 @@ public static partial class TroubleshootingFunctions
             }
             else
             {
-                // Fallback: list memory-intensive processes
-                var topProcesses = Process.GetProcesses()
+                // Fallback: list memory-intensive processes, then release every process handle
+                var processes = Process.GetProcesses();
+                var topProcesses = processes
                     .OrderByDescending(p => p.WorkingSet64)
                     .Take(5)
                     .Select(p => new 
@@ -89,6 +90,7 @@ public static partial class TroubleshootingFunctions
                         threads = p.Threads.Count
                     })
                     .ToList();
+                foreach (var p in processes) p.Dispose();
 
                 return JsonSerializer.Serialize(new 
                 { 
@@ -120,7 +122,7 @@ public static partial class TroubleshootingFunctions
         {
             // If no process has this id, an exception is thrown. It ends up in the catch below and
             // is reported as success = false.
-            var process = Process.GetProcessById(processId);
+            using var process = Process.GetProcessById(processId);
             // The name is read before Kill so it can still be included in the message once the
             // process is gone.
             var name = process.ProcessName;
@@ -150,7 +152,7 @@ public static partial class TroubleshootingFunctions
             if (explorers.Length == 0)
             {
                 // Explorer is not running, start it
-                Process.Start("explorer.exe");
+                Process.Start("explorer.exe")?.Dispose();
                 stopwatch.Stop();
                 SentryMonitoringService.TrackPerformance("RestartExplorerShell", stopwatch.Elapsed);
                 return JsonSerializer.Serialize(new 
@@ -188,7 +190,7 @@ public static partial class TroubleshootingFunctions
             await Task.Delay(500).ConfigureAwait(false);
 
             // Restart Explorer shell
-            Process.Start("explorer.exe");
+            Process.Start("explorer.exe")?.Dispose();
             // This pause gives the new shell time to come up before success is reported. It does
             // not confirm that the shell started.
             await Task.Delay(1000).ConfigureAwait(false); // Wait for Explorer to initialize

@@ -244,10 +244,17 @@ public static partial class TroubleshootingFunctions
             deviceType = deviceType.ToLowerInvariant();
             filterByStatus = filterByStatus.ToLowerInvariant();
 
-            // Any deviceType other than "usb" applies no class filter at all, so "bluetooth",
-            // "display" and "audio" all list every device. The trailing "-and " is required
-            // because the status filter is appended directly after it.
-            string classFilter = deviceType == "usb" ? "$_.InstanceId -like 'USB*' -and " : "";
+            // "bluetooth", "display" and "audio" keep the device setup classes Windows files them
+            // under; any other deviceType applies no class filter. The trailing "-and " is
+            // required because the status filter is appended directly after it.
+            string classFilter = deviceType switch
+            {
+                "usb" => "$_.InstanceId -like 'USB*' -and ",
+                "bluetooth" => "$_.Class -eq 'Bluetooth' -and ",
+                "display" => "$_.Class -in 'Display','Monitor' -and ",
+                "audio" => "$_.Class -in 'AudioEndpoint','MEDIA' -and ",
+                _ => ""
+            };
 
             // Only apply status filter if explicitly requested
             string statusFilter = filterByStatus switch

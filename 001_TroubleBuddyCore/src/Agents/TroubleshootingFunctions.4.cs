@@ -31,14 +31,14 @@ public static partial class TroubleshootingFunctions
             if (hasPrinterName)
             {
                 // Only the doubled braces become literal braces in this interpolated string; the $
-                // signs are left for PowerShell. Get-PrintConfiguration fails for some printers,
-                // and with ErrorActionPreference 'Stop' that failure ends the script and surfaces
-                // through stderr.
+                // signs are left for PowerShell. Get-PrintConfiguration fails for some printers;
+                // that failure is silenced, so the printer's own details are still returned and
+                // the configuration fields stay empty.
                 script = $@"
                     $ErrorActionPreference = 'Stop';
                     
                     $printer = Get-Printer -Name $env:TB_PRINTER_NAME;
-                    $printerConfig = Get-PrintConfiguration -PrinterName $env:TB_PRINTER_NAME;
+                    $printerConfig = Get-PrintConfiguration -PrinterName $env:TB_PRINTER_NAME -ErrorAction SilentlyContinue;
                     
                     $details = @{{
                         Name = $printer.Name
@@ -55,8 +55,8 @@ public static partial class TroubleshootingFunctions
                         DeviceType = $printer.DeviceType
                         Datatype = $printer.Datatype
                         Color = $printerConfig.Color
-                        DuplexingMode = $printerConfig.DuplexingMode.ToString()
-                        PaperSize = $printerConfig.PaperSize.ToString()
+                        DuplexingMode = [string]$printerConfig.DuplexingMode
+                        PaperSize = [string]$printerConfig.PaperSize
                         PrintTicketXml = $printerConfig.PrintTicketXml
                     }} | ConvertTo-Json -Compress;
                     

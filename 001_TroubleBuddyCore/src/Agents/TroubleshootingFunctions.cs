@@ -223,9 +223,8 @@ public static partial class TroubleshootingFunctions
             }
 
             var modes = JsonSerializer.Deserialize<JsonElement>(output);
-            // Unlike the monitor and device lists, a non-array result counts as zero modes here,
-            // even though a single mode would serialize as a bare object.
-            var count = modes.ValueKind == JsonValueKind.Array ? modes.GetArrayLength() : 0;
+            // A single mode serializes as a bare object, so a non-array counts as one.
+            var count = modes.ValueKind == JsonValueKind.Array ? modes.GetArrayLength() : 1;
 
             return JsonSerializer.Serialize(new
             {
@@ -735,9 +734,8 @@ public static partial class TroubleshootingFunctions
             // Track performance for this critical fix implementation
             SentryMonitoringService.TrackPerformance("ListConnectedDevices", stopwatch.Elapsed, "Device");
 
-            // When no device matches, the output is empty, and that is reported as failure rather
-            // than as an empty list.
-            if (process.ExitCode != 0 || string.IsNullOrWhiteSpace(output))
+            // When no device matches, the output is empty; that is an empty list, not a failure.
+            if (process.ExitCode != 0)
             {
                 return JsonSerializer.Serialize(new
                 {
@@ -749,7 +747,7 @@ public static partial class TroubleshootingFunctions
             }
 
             // Parse JSON and count devices
-            var devices = JsonSerializer.Deserialize<JsonElement>(output);
+            var devices = JsonSerializer.Deserialize<JsonElement>(string.IsNullOrWhiteSpace(output) ? "[]" : output);
             // A single matching device serializes as a bare object, so a non-array counts as one.
             var count = devices.ValueKind == JsonValueKind.Array ? devices.GetArrayLength() : 1;
 
@@ -919,6 +917,9 @@ public static partial class TroubleshootingFunctions
                     using var dnsProcess = Process.Start(ipconfigDns);
                     if (dnsProcess != null)
                     {
+                        // Both pipes are read to the end while the command runs, so a long output
+                        // cannot fill a pipe and block its exit.
+                        await Task.WhenAll(dnsProcess.StandardOutput.ReadToEndAsync(), dnsProcess.StandardError.ReadToEndAsync()).ConfigureAwait(false);
                         await dnsProcess.WaitForExitAsync().ConfigureAwait(false);
                         if (dnsProcess.ExitCode == 0)
                         {
@@ -951,6 +952,8 @@ public static partial class TroubleshootingFunctions
                     using var winsockProcess = Process.Start(winsockReset);
                     if (winsockProcess != null)
                     {
+                        var winsockErrorRead = winsockProcess.StandardError.ReadToEndAsync();
+                        await winsockProcess.StandardOutput.ReadToEndAsync().ConfigureAwait(false);
                         await winsockProcess.WaitForExitAsync().ConfigureAwait(false);
                         if (winsockProcess.ExitCode == 0)
                         {
@@ -958,9 +961,7 @@ public static partial class TroubleshootingFunctions
                         }
                         else
                         {
-                            // stderr is read only after the process exits; a large error output
-                            // could fill the pipe and block the exit first.
-                            var winsockError = await winsockProcess.StandardError.ReadToEndAsync().ConfigureAwait(false);
+                            var winsockError = await winsockErrorRead.ConfigureAwait(false);
                             errors.Add($"Winsock reset failed: {winsockError}");
                         }
                     }
@@ -986,6 +987,8 @@ public static partial class TroubleshootingFunctions
                     using var tcpProcess = Process.Start(tcpReset);
                     if (tcpProcess != null)
                     {
+                        var tcpErrorRead = tcpProcess.StandardError.ReadToEndAsync();
+                        await tcpProcess.StandardOutput.ReadToEndAsync().ConfigureAwait(false);
                         await tcpProcess.WaitForExitAsync().ConfigureAwait(false);
                         if (tcpProcess.ExitCode == 0)
                         {
@@ -993,7 +996,7 @@ public static partial class TroubleshootingFunctions
                         }
                         else
                         {
-                            var tcpError = await tcpProcess.StandardError.ReadToEndAsync().ConfigureAwait(false);
+                            var tcpError = await tcpErrorRead.ConfigureAwait(false);
                             errors.Add($"TCP/IP reset failed: {tcpError}");
                         }
                     }
@@ -1004,51 +1007,56 @@ public static partial class TroubleshootingFunctions
                 }
             }
 
-            // Always release and renew IP address as part of repair
-            try
+            // Release and renew the IP address in each valid mode; an unknown mode runs no step.
+            if (mode is "full" or "repair" or "both")
             {
-                var releaseIp = new ProcessStartInfo
+                try
                 {
-                    FileName = "ipconfig",
-                    Arguments = "/release",
-                    CreateNoWindow = true,
-                    UseShellExecute = false,
-                    RedirectStandardOutput = true,
-                    RedirectStandardError = true
-                };
-                using var releaseProcess = Process.Start(releaseIp);
-                if (releaseProcess != null)
-                {
-                    // The release exit code is not checked; only a successful renew adds an
-                    // action.
-                    await releaseProcess.WaitForExitAsync().ConfigureAwait(false);
-                }
-
-                // The pause leaves a short gap before renew runs, after release has completed.
-                await Task.Delay(500).ConfigureAwait(false); // Brief pause between release and renew
-
-                var renewIp = new ProcessStartInfo
-                {
-                    FileName = "ipconfig",
-                    Arguments = "/renew",
-                    CreateNoWindow = true,
-                    UseShellExecute = false,
-                    RedirectStandardOutput = true,
-                    RedirectStandardError = true
-                };
-                using var renewProcess = Process.Start(renewIp);
-                if (renewProcess != null)
-                {
-                    await renewProcess.WaitForExitAsync().ConfigureAwait(false);
-                    if (renewProcess.ExitCode == 0)
+                    var releaseIp = new ProcessStartInfo
                     {
-                        actions.Add("IP address renewed");
+                        FileName = "ipconfig",
+                        Arguments = "/release",
+                        CreateNoWindow = true,
+                        UseShellExecute = false,
+                        RedirectStandardOutput = true,
+                        RedirectStandardError = true
+                    };
+                    using var releaseProcess = Process.Start(releaseIp);
+                    if (releaseProcess != null)
+                    {
+                        // The release exit code is not checked; only a successful renew adds an
+                        // action.
+                        await Task.WhenAll(releaseProcess.StandardOutput.ReadToEndAsync(), releaseProcess.StandardError.ReadToEndAsync()).ConfigureAwait(false);
+                        await releaseProcess.WaitForExitAsync().ConfigureAwait(false);
+                    }
+
+                    // The pause leaves a short gap before renew runs, after release has completed.
+                    await Task.Delay(500).ConfigureAwait(false); // Brief pause between release and renew
+
+                    var renewIp = new ProcessStartInfo
+                    {
+                        FileName = "ipconfig",
+                        Arguments = "/renew",
+                        CreateNoWindow = true,
+                        UseShellExecute = false,
+                        RedirectStandardOutput = true,
+                        RedirectStandardError = true
+                    };
+                    using var renewProcess = Process.Start(renewIp);
+                    if (renewProcess != null)
+                    {
+                        await Task.WhenAll(renewProcess.StandardOutput.ReadToEndAsync(), renewProcess.StandardError.ReadToEndAsync()).ConfigureAwait(false);
+                        await renewProcess.WaitForExitAsync().ConfigureAwait(false);
+                        if (renewProcess.ExitCode == 0)
+                        {
+                            actions.Add("IP address renewed");
+                        }
                     }
                 }
-            }
-            catch (Exception ex)
-            {
-                errors.Add($"IP renewal error: {ex.Message}");
+                catch (Exception ex)
+                {
+                    errors.Add($"IP renewal error: {ex.Message}");
+                }
             }
 
             // Restart network connections
@@ -1077,6 +1085,8 @@ public static partial class TroubleshootingFunctions
                     using var restartProcess = Process.Start(restartProcessInfo);
                     if (restartProcess != null)
                     {
+                        var adapterErrorRead = restartProcess.StandardError.ReadToEndAsync();
+                        await restartProcess.StandardOutput.ReadToEndAsync().ConfigureAwait(false);
                         await restartProcess.WaitForExitAsync().ConfigureAwait(false);
                         if (restartProcess.ExitCode == 0)
                         {
@@ -1084,7 +1094,7 @@ public static partial class TroubleshootingFunctions
                         }
                         else
                         {
-                            var adapterError = await restartProcess.StandardError.ReadToEndAsync().ConfigureAwait(false);
+                            var adapterError = await adapterErrorRead.ConfigureAwait(false);
                             if (!string.IsNullOrWhiteSpace(adapterError))
                             {
                                 errors.Add($"Adapter restart: {adapterError}");
@@ -1103,8 +1113,9 @@ public static partial class TroubleshootingFunctions
             // Track performance for this critical fix implementation
             SentryMonitoringService.TrackPerformance("ResetNetwork", stopwatch.Elapsed, "Network");
 
-            // Success means at least one action completed, even if other steps recorded errors.
-            var isSuccessful = actions.Count > 0;
+            // Success means at least one action completed, even if other steps recorded errors;
+            // full and both also need the Winsock and TCP/IP resets that their messages report.
+            var isSuccessful = actions.Count > 0 && (mode == "repair" || (actions.Contains("Winsock reset") && actions.Contains("TCP/IP stack reset")));
             // Restart is flagged for full and both, whether or not the reset commands succeeded.
             var requiresRestart = mode is "full" or "both";
 

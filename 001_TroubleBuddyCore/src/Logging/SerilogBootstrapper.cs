@@ -226,9 +226,8 @@ public static class SerilogBootstrapper
             builder.SetBasePath(AppDomain.CurrentDomain.BaseDirectory);
         }
 
-        // Defaults to "Development" here, while the logging enricher defaults to "Production" when
-        // the variable is unset.
-        var environment = Environment.GetEnvironmentVariable("DOTNET_ENVIRONMENT") ?? "Development";
+        // Defaults to "Production", as the logging enricher does, when the variable is unset.
+        var environment = Environment.GetEnvironmentVariable("DOTNET_ENVIRONMENT") ?? "Production";
 
         return builder
             .AddJsonFile("appsettings.json", optional: true, reloadOnChange: true)

@@ -23,15 +23,14 @@ public static class SentryMonitoringService
         string? category = null,
         Dictionary<string, string>? additionalContext = null)
     {
-        // Tags, extras and level are set on the shared scope and are not cleared afterwards, so
-        // they stay attached to every later event until overwritten.
-        SentrySdk.ConfigureScope(scope =>
+        // Tags, extras and level are set on a scope for this event alone, so they do not stay
+        // attached to later events.
+        SentrySdk.CaptureException(exception, scope =>
         {
             scope.SetTag("executor", executorName);
             scope.SetTag("error_type", "executor_failure");
             
-            // An empty category is treated like null and adds no tag, so a stale "category" tag
-            // from an earlier call can remain on the scope.
+            // An empty category is treated like null and adds no tag.
             if (!string.IsNullOrEmpty(category))
             {
                 scope.SetTag("category", category);
@@ -48,10 +47,6 @@ public static class SentryMonitoringService
             }
 
             scope.Level = SentryLevel.Error;
-            
-            // The exception is captured inside the scope callback, after the tags are set, so this
-            // event carries them.
-            SentrySdk.CaptureException(exception);
         });
     }
 
@@ -68,9 +63,10 @@ public static class SentryMonitoringService
         ProblemCategory? category = null,
         Dictionary<string, string>? additionalContext = null)
     {
-        // Same shared-scope pattern as CaptureExecutorError; these tags persist on the scope after
-        // the message is sent.
-        SentrySdk.ConfigureScope(scope =>
+        // The failure is sent as a message with no exception or stack trace; the text joins
+        // the workflow name and the error message. As in CaptureExecutorError, the tags belong to
+        // this event's own scope.
+        SentrySdk.CaptureMessage($"{workflowName} failed: {errorMessage}", scope =>
         {
             scope.SetTag("workflow", workflowName);
             scope.SetTag("error_type", "workflow_error");
@@ -91,11 +87,7 @@ public static class SentryMonitoringService
             }
 
             scope.Level = SentryLevel.Error;
-            
-            // The failure is sent as a message with no exception or stack trace; the text joins
-            // the workflow name and the error message.
-            SentrySdk.CaptureMessage($"{workflowName} failed: {errorMessage}", SentryLevel.Error);
-        });
+        }, SentryLevel.Error);
     }
 
     /// <summary>
@@ -225,21 +217,15 @@ public static class SentryMonitoringService
         {
             tags["operation_failed"] = "true";
             
-            // Send as warning event for visibility
-            SentrySdk.ConfigureScope(scope =>
+            // Send as warning event for visibility, with the tags and level on its own scope
+            SentrySdk.CaptureMessage($"Operation '{operationName}' failed due to insufficient elevation", scope =>
             {
                 scope.SetTag("error_type", "elevation_failure");
-                // With no operation name the tag reads "unknown", but the message below prints an
+                // With no operation name the tag reads "unknown", but the message above prints an
                 // empty name between the quotes.
                 scope.SetTag("operation", operationName ?? "unknown");
-                // Unlike the error methods, the event is captured outside the scope callback; the
-                // Warning level stays on the scope for later events.
                 scope.Level = SentryLevel.Warning;
-            });
-            
-            SentrySdk.CaptureMessage(
-                $"Operation '{operationName}' failed due to insufficient elevation",
-                SentryLevel.Warning);
+            }, SentryLevel.Warning);
         }
         else
         {
@@ -268,9 +254,8 @@ public static class SentryMonitoringService
         TimeSpan timeoutDuration,
         string? category = null)
     {
-        // The scope is changed before the message is captured, so these tags and the extra are
-        // attached to it and remain for later events.
-        SentrySdk.ConfigureScope(scope =>
+        // These tags and the extra go on the timeout message's own scope, not on later events.
+        SentrySdk.CaptureMessage($"{operationName} timed out after {timeoutDuration.TotalSeconds:F2} seconds", scope =>
         {
             scope.SetTag("error_type", "timeout");
             scope.SetTag("operation", operationName);
@@ -284,11 +269,7 @@ public static class SentryMonitoringService
             // 30.456 s becomes "30.46 seconds".
             scope.SetExtra("timeout_duration_seconds", timeoutDuration.TotalSeconds);
             scope.Level = SentryLevel.Warning;
-        });
-
-        SentrySdk.CaptureMessage(
-            $"{operationName} timed out after {timeoutDuration.TotalSeconds:F2} seconds",
-            SentryLevel.Warning);
+        }, SentryLevel.Warning);
     }
 
     /// <summary>
