@@ -64,7 +64,7 @@ public static partial class TroubleshootingFunctions
 
             stopwatch.Stop();
 
-            // Track performance for this critical fix implementation
+            // Track performance
             SentryMonitoringService.TrackPerformance("ListMonitors", stopwatch.Elapsed, "Display");
 
             // A zero exit code with empty stdout is also treated as failure, since there is
@@ -208,7 +208,7 @@ public static partial class TroubleshootingFunctions
 
             stopwatch.Stop();
 
-            // Track performance for this critical fix implementation
+            // Track performance
             SentryMonitoringService.TrackPerformance("GetAvailableDisplayModes", stopwatch.Elapsed, "Display");
 
             if (process.ExitCode != 0 || string.IsNullOrWhiteSpace(output))
@@ -337,7 +337,7 @@ public static partial class TroubleshootingFunctions
             // reads it while it is still running.
             stopwatch.Stop();
 
-            // Track performance for this critical fix implementation
+            // Track performance
             SentryMonitoringService.TrackPerformance("ChangeResolution", stopwatch.Elapsed, "Display");
 
             if (process.ExitCode != 0 || string.IsNullOrWhiteSpace(output))
@@ -452,7 +452,7 @@ public static partial class TroubleshootingFunctions
 
             stopwatch.Stop();
 
-            // Track performance for this critical fix implementation
+            // Track performance
             SentryMonitoringService.TrackPerformance("SetBrightness", stopwatch.Elapsed, "Display");
 
             // Any stderr text counts as failure even with a zero exit code, because the script
@@ -543,7 +543,7 @@ public static partial class TroubleshootingFunctions
 
             stopwatch.Stop();
 
-            // Track performance for this critical fix implementation
+            // Track performance
             SentryMonitoringService.TrackPerformance("GetBrightness", stopwatch.Elapsed, "Display");
 
             // Any stderr output or a non-zero exit is reported as brightness control being
@@ -620,7 +620,7 @@ public static partial class TroubleshootingFunctions
 
             stopwatch.Stop();
 
-            // Track performance for this critical fix implementation
+            // Track performance
             SentryMonitoringService.TrackPerformance("GetSystemInformation", stopwatch.Elapsed, "SystemUtility");
 
             // Only the exit code decides failure here; stderr text alone does not fail the call.
@@ -731,7 +731,7 @@ public static partial class TroubleshootingFunctions
 
             stopwatch.Stop();
 
-            // Track performance for this critical fix implementation
+            // Track performance
             SentryMonitoringService.TrackPerformance("ListConnectedDevices", stopwatch.Elapsed, "Device");
 
             // When no device matches, the output is empty; that is an empty list, not a failure.
@@ -835,7 +835,7 @@ public static partial class TroubleshootingFunctions
 
             stopwatch.Stop();
 
-            // Track performance for this critical fix implementation
+            // Track performance
             SentryMonitoringService.TrackPerformance("DiagnoseNetwork", stopwatch.Elapsed, "Network");
 
             // Determine connection status and suggestions
@@ -1110,7 +1110,7 @@ public static partial class TroubleshootingFunctions
 
             stopwatch.Stop();
 
-            // Track performance for this critical fix implementation
+            // Track performance
             SentryMonitoringService.TrackPerformance("ResetNetwork", stopwatch.Elapsed, "Network");
 
             // Success means at least one action completed, even if other steps recorded errors;
