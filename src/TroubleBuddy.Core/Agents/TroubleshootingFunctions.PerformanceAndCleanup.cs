@@ -26,7 +26,7 @@ public static partial class TroubleshootingFunctions
             // CPU here is the total processor seconds since each process started, not a current
             // load figure. The top 10 are taken, and processes that report no CPU time are left
             // out.
-            const string performanceCounterScript = @"
+            const string processUsageScript = @"
                 $processes = Get-Process | Where-Object {$_.CPU -gt 0} | Sort-Object CPU -Descending | Select-Object -First 10 |
                     ForEach-Object {
                         @{
@@ -43,7 +43,7 @@ public static partial class TroubleshootingFunctions
             var psi = new ProcessStartInfo
             {
                 FileName = "powershell.exe",
-                Arguments = $"-NoProfile -NonInteractive -Command \"{performanceCounterScript}\"",
+                Arguments = $"-NoProfile -NonInteractive -Command \"{processUsageScript}\"",
                 CreateNoWindow = true,
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
@@ -569,7 +569,7 @@ public static partial class TroubleshootingFunctions
             }
 
             // Requested names that matched no entry in any hive or view are reported as notFound.
-            var pendingNames = requested.Except(matched, StringComparer.OrdinalIgnoreCase).ToList();
+            var notFoundNames = requested.Except(matched, StringComparer.OrdinalIgnoreCase).ToList();
             stopwatch.Stop();
             SentryMonitoringService.TrackPerformance("DisableStartupPrograms", stopwatch.Elapsed);
 
@@ -583,9 +583,9 @@ public static partial class TroubleshootingFunctions
                 messages.Add($"Skipped {systemSkipped.Count} system entries.");
             }
 
-            if (pendingNames.Count > 0)
+            if (notFoundNames.Count > 0)
             {
-                messages.Add($"Could not find {pendingNames.Count} requested entries.");
+                messages.Add($"Could not find {notFoundNames.Count} requested entries.");
             }
 
             if (errors.Count > 0)
@@ -598,7 +598,7 @@ public static partial class TroubleshootingFunctions
                 success = disabled.Count > 0,
                 disabled = disabled.Count > 0 ? disabled : null,
                 systemSkipped = systemSkipped.Count > 0 ? systemSkipped : null,
-                notFound = pendingNames.Count > 0 ? pendingNames : null,
+                notFound = notFoundNames.Count > 0 ? notFoundNames : null,
                 errors = errors.Count > 0 ? errors : null,
                 message = string.Join(" ", messages)
             });

@@ -340,7 +340,7 @@ public static partial class TroubleshootingFunctions
             
             // The tuple cases are evaluated in order. The usb cases come first so that a usb
             // request keeps its USB wording whatever its status filter.
-            string deviceTypeLabelUsed = (filterByStatus, deviceType) switch
+            string deviceTypeLabel = (filterByStatus, deviceType) switch
             {
                 ("problem", "usb") => "USB devices with problems",
                 ("ok", "usb") => "working USB devices",
@@ -357,7 +357,7 @@ public static partial class TroubleshootingFunctions
                 FilterByStatus = filterByStatus,
                 TotalCount = totalDevices,
                 Categories = categories,
-                Message = $"Found {totalDevices} {deviceTypeLabelUsed} across multiple categories.",
+                Message = $"Found {totalDevices} {deviceTypeLabel} across multiple categories.",
                 ExecutionTimeMs = sw.ElapsedMilliseconds
             });
         }

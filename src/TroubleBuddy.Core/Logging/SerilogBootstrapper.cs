@@ -80,7 +80,7 @@ public static class SerilogBootstrapper
     {
         var loggingSection = configuration.GetSection("Logging");
 
-        var serilogSection = loggingSection.GetSection("Seq");
+        var seqSection = loggingSection.GetSection("Seq");
         var fileSection = loggingSection.GetSection("File");
 
         var appDataLogPath = GetAppDataLogPath();
@@ -107,7 +107,7 @@ public static class SerilogBootstrapper
                 outputTemplate: "[{Timestamp:HH:mm:ss} {Level:u3}] {Message:lj} {Properties:j}{NewLine}{Exception}");
 
         // A configured path replaces the default, but only the default folder is created here.
-        var fileSink = fileSection["Path"] ?? filePath;
+        var logFilePath = fileSection["Path"] ?? filePath;
         var fileLevel = LogEventLevel.Verbose;
         var fileOutputTemplate = "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] [{ThreadId}] {SourceContext} - {Message:lj}{NewLine}{Exception}";
         var hasRetainedFileCountLimit = int.TryParse(fileSection["RetainedFileCountLimit"], out var retainedFileCountLimit);
@@ -117,7 +117,7 @@ public static class SerilogBootstrapper
         // Files roll daily and also at 50 MB, and shared mode lets several processes write the
         // same file.
         loggerConfig = loggerConfig.WriteTo.File(
-            fileSink,
+            logFilePath,
             restrictedToMinimumLevel: fileLevel,
             outputTemplate: fileOutputTemplate,
             fileSizeLimitBytes: 50 * 1024 * 1024,
@@ -127,11 +127,11 @@ public static class SerilogBootstrapper
             flushToDiskInterval: TimeSpan.FromSeconds(1),
             retainedFileCountLimit: retentionFileCount);
 
-        var seqUrl = serilogSection["Url"];
+        var seqUrl = seqSection["Url"];
         // With no URL the Seq sink is skipped and only the debug and file sinks remain.
         if (!string.IsNullOrWhiteSpace(seqUrl))
         {
-            var apiKey = serilogSection["ApiKey"];
+            var apiKey = seqSection["ApiKey"];
             // Events go to a file buffer first, so they survive while the server is unreachable.
             loggerConfig = loggerConfig.WriteTo.Seq(
                 seqUrl,
