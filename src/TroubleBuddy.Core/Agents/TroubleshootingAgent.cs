@@ -72,8 +72,7 @@ public sealed class TroubleshootingAgent
     /// <param name="approvalConfig">Configuration for which functions require user approval</param>
     public TroubleshootingAgent(string apiKey, string model = "gpt-4o-mini", FunctionApprovalConfig? approvalConfig = null)
     {
-        var converter = new OpenAIClient(apiKey);
-        _chatClient = converter.GetChatClient(model).AsIChatClient();
+        _chatClient = new OpenAIClient(apiKey).GetChatClient(model).AsIChatClient();
         _tools = BuildTools();
         _toolsByName = BuildToolsDictionary(_tools);
         _approvalConfig = approvalConfig ?? FunctionApprovalConfig.Default;
@@ -342,7 +341,6 @@ public sealed class TroubleshootingAgent
             {
                 // Store pending approval state
                 var pendingState = new PendingApprovalState();
-                var approvalRequests = new List<FunctionApprovalRequest>();
 
                 foreach (var call in callsNeedingApproval)
                 {
@@ -360,7 +358,6 @@ public sealed class TroubleshootingAgent
                     // replaces the earlier one here, but both requests stay in ApprovalRequests.
                     pendingState.PendingToolCalls[call.CallId] = call;
                     pendingState.ApprovalRequests.Add(request);
-                    approvalRequests.Add(request);
 
                     yield return new StreamingUpdate(
                         StreamingUpdateType.ApprovalRequired,

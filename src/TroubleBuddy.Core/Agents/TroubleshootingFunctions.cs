@@ -597,13 +597,11 @@ public static partial class TroubleshootingFunctions
 
         return await ErrorHandling.ExecuteWithHandlingAsync(async () =>
         {
-            // Run PowerShell to get system info
-            var psCommand = "systeminfo";
-
+            // Run systeminfo through cmd to get system info
             var processInfo = new ProcessStartInfo
             {
                 FileName = "cmd.exe",
-                Arguments = $"/c {psCommand}",
+                Arguments = "/c systeminfo",
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
                 UseShellExecute = false,

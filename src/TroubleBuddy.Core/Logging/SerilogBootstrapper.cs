@@ -190,9 +190,8 @@ public static class SerilogBootstrapper
     /// </summary>
     public static void Shutdown()
     {
-        var elapsed = AppStopwatch.Elapsed;
         // Logs the time since the class was first used before the sinks are closed.
-        Log.Logger.AppShuttingDown(elapsed);
+        Log.Logger.AppShuttingDown(AppStopwatch.Elapsed);
         Log.CloseAndFlush();
     }
 

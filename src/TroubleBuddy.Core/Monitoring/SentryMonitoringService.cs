@@ -129,14 +129,13 @@ public static class SentryMonitoringService
 
         // Use breadcrumbs for performance tracking instead of spans
         var message = $"{operationName} took {duration.TotalSeconds:F2} seconds";
-        var category2 = "performance";
         // Only runs longer than 10 seconds are raised to Warning; exactly 10.00 seconds stays
         // Info.
         var level = duration.TotalSeconds > 10 ? BreadcrumbLevel.Warning : BreadcrumbLevel.Info;
 
         // A breadcrumb is only buffered and is sent with the next captured event, so a timing
         // shows up only if an error or message follows.
-        SentrySdk.AddBreadcrumb(message, category2, null, tags, level);
+        SentrySdk.AddBreadcrumb(message, "performance", null, tags, level);
     }
 
     /// <summary>
