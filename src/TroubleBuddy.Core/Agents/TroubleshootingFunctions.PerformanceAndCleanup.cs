@@ -86,7 +86,7 @@ public static partial class TroubleshootingFunctions
                     { 
                         pid = p.Id, 
                         name = p.ProcessName, 
-                        memoryMB = Math.Round(p.WorkingSet64 / 1024.0 / 1024.0, 2),
+                        memoryMB = Math.Round(p.WorkingSet64 / BytesPerMb, 2),
                         threads = p.Threads.Count
                     })
                     .ToList();
@@ -291,7 +291,7 @@ public static partial class TroubleshootingFunctions
             stopwatch.Stop();
             SentryMonitoringService.TrackPerformance("ClearBrowserJunk", stopwatch.Elapsed);
 
-            var mbFreed = Math.Round(bytesFreed / 1024.0 / 1024.0, 2);
+            var mbFreed = Math.Round(bytesFreed / BytesPerMb, 2);
             var messages = new List<string>();
 
             if (cleaned.Count > 0)
