@@ -691,7 +691,7 @@ public static partial class TroubleshootingFunctions
             // Build PowerShell command based on filters
             var psFilter = deviceType.ToLowerInvariant() switch
             {
-                "usb" => "$_.Class -like '*USB*' -or $_.Class -like '*USB*'",
+                "usb" => "$_.Class -like '*USB*'",
                 _ => "$_.Present -eq $true" // 'all' - show all present devices
             };
 
